@@ -1,0 +1,34 @@
+namespace Dranovel.DavServer.Methods
+{
+    using System.Collections.Generic;
+    using System.Net;
+
+    /// <summary>
+    /// Handles MOVE through the shared Deploy routine. The false argument sets it apart from
+    /// copying.
+    /// </summary>
+    internal class MoveMethod : HttpMethod
+    {
+        public MoveMethod()
+        {
+        }
+
+        public override string Name { get; } = "MOVE";
+
+        public override void Handle(HttpListenerContext context, Server server)
+        {
+            if (server.ReadOnly == true)
+            {
+                Server.SetForbiddenStatus(context);
+                return;
+            }
+
+            var uris = new List<string>();
+
+            // Deploy fills uris with the URLs it touched, and CreateXml reports them in the
+            // response.
+            Deploy(context, server, false, ref uris);
+            CreateXml(context, uris);
+        }
+    }
+}
