@@ -190,8 +190,8 @@ namespace Dranovel.DavServer.Tests
 			using (var share = new Share())
 			{
 				share.Write("a.txt", "one");
-				var other = share.Server.Url;
-				Assert.Equal(HttpStatusCode.Created, share.Send("COPY", "/a.txt", null, "Destination", other + "b.txt").StatusCode);
+				var url = share.Server.Url;
+				Assert.Equal(HttpStatusCode.Created, share.Send("COPY", "/a.txt", null, "Destination", url + "b.txt").StatusCode);
 				Assert.Equal("one", File.ReadAllText(share.Disk("b.txt")));
 				File.WriteAllText(share.Disk("b.txt"), "two");
 				Assert.Equal(HttpStatusCode.NoContent, share.Send("COPY", "/a.txt", null, "Destination", "/b.txt").StatusCode);
