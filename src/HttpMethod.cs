@@ -39,13 +39,28 @@ namespace Dranovel.DavServer
 		}
 
 		/// <summary>
-		/// Unescapes first, then splits on '/', dropping empty segments, so "/a//b/" gives
-		/// ["a","b"] and "" or "/" gives an empty list.
+		/// Splits an already decoded path on '/', dropping empty and "." segments, so "/a//b/"
+		/// gives ["a","b"] and "" or "/" gives an empty list. A ".." segment drops the one before
+		/// it and never climbs above the root, so "/a/../../b" gives ["b"].
 		/// </summary>
 		public static List<string> GetPathElements(string path)
 		{
-			path = Uri.UnescapeDataString(path);
-			return new List<string>(path.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries));
+			var elements = new List<string>();
+			foreach (var name in path.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				if (name == "..")
+				{
+					if (elements.Count > 0)
+					{
+						elements.RemoveAt(elements.Count - 1);
+					}
+				}
+				else if (name != ".")
+				{
+					elements.Add(name);
+				}
+			}
+			return elements;
 		}
 
 		/// <summary>

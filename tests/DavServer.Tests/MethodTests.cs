@@ -107,6 +107,13 @@ namespace Dranovel.DavServer.Tests
 				Assert.False(Directory.Exists(share.Disk("d")));
 				Assert.Equal(HttpStatusCode.MethodNotAllowed, share.Send("DELETE", "/").StatusCode);
 				Assert.True(Directory.Exists(share.Folder));
+
+				// The request path is decoded once: "%2520" names the file "a%20b.txt", not "a b.txt".
+				share.Write("a b.txt", "one");
+				share.Write("a%20b.txt", "two");
+				Assert.Equal(HttpStatusCode.NoContent, share.Send("DELETE", "/a%2520b.txt").StatusCode);
+				Assert.False(File.Exists(share.Disk("a%20b.txt")));
+				Assert.True(File.Exists(share.Disk("a b.txt")));
 			}
 		}
 
@@ -210,6 +217,9 @@ namespace Dranovel.DavServer.Tests
 				var port = Server.GetFreePort();
 				Assert.Equal(HttpStatusCode.BadGateway, share.Send("COPY", "/a.txt", null, "Destination", "http://localhost:" + port + "/g.txt").StatusCode);
 				Assert.False(File.Exists(share.Disk("g.txt")));
+
+				Assert.Equal(HttpStatusCode.Created, share.Send("COPY", "/a.txt", null, "Destination", "/b%2520c.txt").StatusCode);
+				Assert.Equal("one", File.ReadAllText(share.Disk("b%20c.txt")));
 			}
 		}
 
@@ -233,6 +243,10 @@ namespace Dranovel.DavServer.Tests
 				Assert.Equal(HttpStatusCode.MethodNotAllowed, share.Send("MOVE", "/", null, "Destination", "/x").StatusCode);
 				Assert.True(File.Exists(share.Disk("e/s/c.txt")));
 				Assert.False(Directory.Exists(share.Disk("x")));
+
+				share.Write("x%20y.txt", "four");
+				Assert.Equal(HttpStatusCode.Created, share.Send("MOVE", "/x%2520y.txt", null, "Destination", "/z.txt").StatusCode);
+				Assert.Equal("four", File.ReadAllText(share.Disk("z.txt")));
 			}
 		}
 
