@@ -214,8 +214,8 @@ namespace Dranovel.DavServer
 			}
 
 			// Parent directories decide between a plain rename and a full move. For a root-level
-			// item the range is empty, giving "/".
-			var targetDir = server.Bridge.GetNode(HttpMethod.Combine(root, target.GetRange(0, target.Count - 1)));
+			// item, and for the root itself, the range is empty, giving "/".
+			var targetDir = server.Bridge.GetNode(HttpMethod.Combine(root, target.GetRange(0, Math.Max(target.Count - 1, 0))));
 			var destDir = default(INode);
 			if (destination.Count > 0)
 			{
@@ -398,6 +398,9 @@ namespace Dranovel.DavServer
 				}
 				moveds.Add(destination, null);
 
+				// The children are listed before the destination is made, so a copy into the
+				// source's own subtree does not copy the destination again.
+				var children = new List<INode>(bridge.GetNodes(source.Path));
 				var node = bridge.GetNode(destination);
 				if (node == null)
 				{
@@ -430,7 +433,6 @@ namespace Dranovel.DavServer
 				}
 
 				var oldCount = faileds.Count;
-				var children = new List<INode>(bridge.GetNodes(source.Path));
 				for (var i = 0; i < children.Count; ++i)
 				{
 					var child = children[i];

@@ -220,6 +220,11 @@ namespace Dranovel.DavServer.Tests
 
 				Assert.Equal(HttpStatusCode.Created, share.Send("COPY", "/a.txt", null, "Destination", "/b%2520c.txt").StatusCode);
 				Assert.Equal("one", File.ReadAllText(share.Disk("b%20c.txt")));
+
+				// The root is copied into its own subtree once, without copying the copy again.
+				Assert.Equal(HttpStatusCode.Created, share.Send("COPY", "/", null, "Destination", "/r").StatusCode);
+				Assert.Equal("three", File.ReadAllText(share.Disk("r/d/s/c.txt")));
+				Assert.False(Directory.Exists(share.Disk("r/r")));
 			}
 		}
 
