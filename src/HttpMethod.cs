@@ -181,8 +181,9 @@ namespace Dranovel.DavServer
 			}
 			dest = destUri.AbsoluteUri;
 
-			// The destination must name this same host and port. Otherwise the response is 502.
-			if (destUri.Authority != (server.Host + ":" + server.Port.ToString()))
+			// The destination must name this same host, in any case, and port. Otherwise the
+			// response is 502.
+			if (!string.Equals(destUri.Host, server.Host, StringComparison.OrdinalIgnoreCase) || (destUri.Port != server.Port))
 			{
 				Server.SetBadGatewayStatus(context);
 				return null;
