@@ -392,12 +392,12 @@ namespace Dranovel.DavServer
 			}
 			else if (source is IDirectory)
 			{
-				// Directory keys always end in '/', so moveds lookups compare paths in one form.
 				if (destination[destination.Length - 1] != '/')
 				{
 					destination = destination + "/";
 				}
-				moveds.Add(destination, null);
+				// Keys are combined from path elements, so moveds lookups compare paths in one form.
+				moveds.Add(HttpMethod.Combine(HttpMethod.GetPathElements(destination)), null);
 
 				// The children are listed before the destination is made, so a copy into the
 				// source's own subtree does not copy the destination again.
@@ -446,7 +446,7 @@ namespace Dranovel.DavServer
 
 				// After a move, the source directory is deleted only when none of its children
 				// failed.
-				if (!copy && (faileds.Count <= oldCount) && !moveds.ContainsKey(source.Path))
+				if (!copy && (faileds.Count <= oldCount) && !moveds.ContainsKey(HttpMethod.Combine(HttpMethod.GetPathElements(source.Path))))
 				{
 					bridge.Delete(source.Path);
 				}
