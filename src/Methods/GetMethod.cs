@@ -35,6 +35,8 @@ namespace Dranovel.DavServer.Methods
 				}
 				else
 				{
+					// The status goes out with the headers when the body starts, so it is set first.
+					Server.SetOkStatus(context);
 					stream.CopyTo(context.Response.OutputStream);
 				}
 			}
@@ -49,8 +51,6 @@ namespace Dranovel.DavServer.Methods
 					stream.Close();
 				}
 			}
-
-			Server.SetOkStatus(context);
 		}
 	}
 }
