@@ -83,6 +83,15 @@ namespace Dranovel.DavServer
 		}
 
 		/// <summary>
+		/// Percent-encodes each segment of a path for an href and keeps the '/' between them, so
+		/// "/a b/c#" gives "/a%20b/c%23".
+		/// </summary>
+		public static string Escape(string path)
+		{
+			return string.Join("/", Array.ConvertAll(path.Split('/'), Uri.EscapeDataString));
+		}
+
+		/// <summary>
 		/// Starts from Normal and replaces it with Archive when archiving is set, so Normal is
 		/// never combined with other flags. ReadOnly and Hidden are then OR-ed in.
 		/// </summary>
@@ -122,7 +131,7 @@ namespace Dranovel.DavServer
 					new XElement
 					(
 						XmlConstants.Response,
-						new XElement(XmlConstants.HRef, faileds[i]),
+						new XElement(XmlConstants.HRef, HttpMethod.Escape(faileds[i])),
 						new XElement(XmlConstants.Status, @"HTTP/1.1 403 Forbidden")
 					)
 				);

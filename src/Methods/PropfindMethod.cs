@@ -359,7 +359,7 @@ namespace Dranovel.DavServer.Methods
                     if (child != null)
                     {
                         // Child hrefs are built by appending "/name" to the parent's href path,
-                        // not from the node's own Path.
+                        // not from the node's own Path, and are encoded when they are written.
                         this.SetProperties(multistatus, parameters, path + "/" + child.Name, child, next);
                     }
                 }
@@ -437,7 +437,7 @@ namespace Dranovel.DavServer.Methods
             var list = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
             var sucess = new XElement(
                 XmlConstants.Response,
-                new XElement(XmlConstants.HRef, path),
+                new XElement(XmlConstants.HRef, Escape(path)),
                 new XElement(XmlConstants.PropStat, pro, list));
 
             if (parameters.Ignoreds.Count > 0)
@@ -501,7 +501,7 @@ namespace Dranovel.DavServer.Methods
             var list = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
             var sucess = new XElement(
                 XmlConstants.Response,
-                new XElement(XmlConstants.HRef, url + "/"),
+                new XElement(XmlConstants.HRef, Escape(url + "/")),
                 new XElement(XmlConstants.PropStat, pro, list));
 
             if (names.Count > 0)

@@ -163,7 +163,7 @@ namespace Dranovel.DavServer.Methods
                     for (var i = path.Count; i > 0;)
                     {
                         i--;
-                        value = "/" + path[i] + value;
+                        value = "/" + Uri.EscapeDataString(path[i]) + value;
                     }
 
                     return value;

@@ -142,6 +142,9 @@ namespace Dranovel.DavServer.Tests
 
 				Assert.Equal(HttpStatusCode.Forbidden, share.Send("PROPFIND", "/d", "<D:propfind").StatusCode);
 				Assert.Equal(HttpStatusCode.NotFound, share.Send("PROPFIND", "/x").StatusCode);
+
+				share.Write("e f/g #%.txt", "hello");
+				Assert.Equal(new[] { "/e%20f/", "/e%20f/g%20%23%25.txt" }, Share.HRefs(Share.Xml(share.Send("PROPFIND", "/e%20f", null, "Depth", "1"))));
 			}
 		}
 
