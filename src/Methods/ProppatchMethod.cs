@@ -4,6 +4,7 @@ namespace Dranovel.DavServer.Methods
     using System.Collections.Generic;
     using System.Globalization;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Xml.Linq;
 
@@ -92,7 +93,7 @@ namespace Dranovel.DavServer.Methods
                                 // and are applied in that order.
                                 if (name == XmlConstants.Name || name == XmlConstants.Attributes)
                                 {
-                                    if (updates.ContainsKey(j))
+                                    if (updates.Keys.Any(update => update.Name == name))
                                     {
                                         continue;
                                     }
