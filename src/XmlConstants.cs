@@ -20,7 +20,7 @@ namespace Dranovel.DavServer
 
 			XmlConstants.LockType = new XElement(XmlConstants.space + "locktype", new XElement(XmlConstants.space + "write"));
 			XmlConstants.Depth = new XElement(XmlConstants.space + "depth", "infinity");
-			XmlConstants.Timeout = new XElement(XmlConstants.space + "timeout", "Infinity");
+			XmlConstants.Timeout = new XElement(XmlConstants.space + "timeout", "Infinite");
 			XmlConstants.Collection = new XElement(XmlConstants.space + "collection");
 			XmlConstants.Protected = new XElement(XmlConstants.space + "cannot-modify-protected-property");
 

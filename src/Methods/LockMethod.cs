@@ -12,9 +12,9 @@ namespace Dranovel.DavServer.Methods
 		private class Parameters
 		{
 			/// <summary>
-			/// Directory URLs gain a trailing slash for lockroot. A body without lockinfo still
-			/// counts, with defaults of shared scope and no owner. An unparsable body throws, and
-			/// the caller answers 403.
+			/// Directory URLs gain a trailing slash for lockroot when they lack one. A body without
+			/// lockinfo still counts, with defaults of shared scope and no owner. An unparsable body
+			/// throws, and the caller answers 403.
 			/// </summary>
 			public Parameters(System.Net.HttpListenerContext context, Server server)
 			{
@@ -27,7 +27,7 @@ namespace Dranovel.DavServer.Methods
 						HttpMethod.GetPathElements(Uri.UnescapeDataString(context.Request.Url.AbsolutePath))
 					)
 				);
-				if ((this.Node != null) && (this.Node is IDirectory))
+				if ((this.Node != null) && (this.Node is IDirectory) && !this.Url.EndsWith("/"))
 				{
 					this.Url = this.Url + "/";
 				}
