@@ -252,6 +252,8 @@ namespace Dranovel.DavServer
 			Task?.Wait();
 			Task?.Dispose();
 			Task = null;
+			Reset?.Dispose();
+			Reset = null;
 
 			try
 			{
@@ -380,7 +382,7 @@ namespace Dranovel.DavServer
 					context.Response.KeepAlive = false;
 					context.Response.Headers.Set(HttpResponseHeader.Pragma, "no-cache");
 					context.Response.Headers.Set(HttpResponseHeader.CacheControl, "no-cache,no-store");
-					context.Response.Headers.Set(HttpResponseHeader.Expires, DateTime.Now.ToString("R"));
+					context.Response.Headers.Set(HttpResponseHeader.Expires, DateTime.UtcNow.ToString("R"));
 				}
 				catch (Exception)
 				{
