@@ -69,17 +69,17 @@ namespace Dranovel.DavServer
 		/// </summary>
 		public static string Combine(params IEnumerable<string>[] paths)
 		{
-			var www = "/";
-			var elem = "/";
+			var combined = "/";
+			var prefix = "/";
 			foreach (var path in paths)
 			{
 				foreach (var name in path)
 				{
-					www = elem + name;
-					elem = www + "/";
+					combined = prefix + name;
+					prefix = combined + "/";
 				}
 			}
-			return www;
+			return combined;
 		}
 
 		/// <summary>
@@ -247,11 +247,11 @@ namespace Dranovel.DavServer
 			var destNode = server.Bridge.GetNode(destNew);
 			if (destNode != null)
 			{
-				var over = context.Request.Headers["Overwrite"];
-				if (over != null)
+				var overwrite = context.Request.Headers["Overwrite"];
+				if (overwrite != null)
 				{
-					over = over.ToUpper();
-					if (over == "F")
+					overwrite = overwrite.ToUpper();
+					if (overwrite == "F")
 					{
 						Server.SetPreconditionFailedStatus(context);
 						return null;
@@ -284,7 +284,7 @@ namespace Dranovel.DavServer
 				}
 				// Checked before the copy or move, so 201 means a new file was created and 204
 				// means an existing file was replaced.
-				var desting = server.Bridge.GetNode(destNew);
+				var existing = server.Bridge.GetNode(destNew);
 				var result = true;
 				if (copy)
 				{
@@ -296,7 +296,7 @@ namespace Dranovel.DavServer
 				}
 				if (result)
 				{
-					if (!(desting is IFile))
+					if (!(existing is IFile))
 					{
 						Server.SetCreatedStatus(context);
 					}
