@@ -23,12 +23,12 @@ namespace Dranovel.DavServer.Methods
                 return;
             }
 
-            var uris = new List<string>();
+            var faileds = new List<string>();
 
-            // Deploy fills uris with the URLs it touched, and CreateXml reports them in the
-            // response.
-            Deploy(context, server, false, ref uris);
-            CreateXml(context, uris);
+            // Deploy fills faileds with the paths it could not move, and CreateXml reports them in
+            // the response.
+            Deploy(context, server, false, ref faileds);
+            CreateXml(context, faileds);
         }
     }
 }
