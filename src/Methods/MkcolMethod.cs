@@ -25,7 +25,7 @@ namespace Dranovel.DavServer.Methods
 
             // The home path elements prefix every resolved path, so URLs are always looked up
             // relative to the share root.
-            var hello = GetPathElements(server.Home);
+            var home = GetPathElements(server.Home);
             var dirs = GetPathElements(context.Request.Url);
             // A request for the root itself has no element to create, so it is answered as not
             // allowed.
@@ -37,14 +37,14 @@ namespace Dranovel.DavServer.Methods
 
             // The parent is the URL path minus its last element. When it is absent the reply is
             // 409 Conflict, not a request to create the whole chain.
-            var parents = Combine(hello, dirs.GetRange(0, dirs.Count - 1));
-            if (server.Bridge.GetNode(parents) == null)
+            var parent = Combine(home, dirs.GetRange(0, dirs.Count - 1));
+            if (server.Bridge.GetNode(parent) == null)
             {
                 Server.SetConflictStatus(context);
                 return;
             }
 
-            var path = Combine(hello, GetPathElements(Uri.UnescapeDataString(context.Request.Url.AbsolutePath)));
+            var path = Combine(home, GetPathElements(Uri.UnescapeDataString(context.Request.Url.AbsolutePath)));
 
             // An existing node of either kind at the target gives 405, so MKCOL never overwrites
             // or merges.
