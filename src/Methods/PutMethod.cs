@@ -22,10 +22,10 @@ namespace Dranovel.DavServer.Methods
             var path = GetPathElements(context.Request.Url);
 
             // URL エンコードされた半角スペースは "+" で表現されるかもしれないので、UrlDecode() を使用しない。
-            var name = System.Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
+            var decoded = System.Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
             // The decoded path is rebuilt from elements under home, so a request path maps to the
             // same storage key as a backend path.
-            var absolute = Combine(home, GetPathElements(name));
+            var absolute = Combine(home, GetPathElements(decoded));
 
             // An empty path targets the root itself, which cannot be replaced by a file.
             if (path.Count < 1)

@@ -14,8 +14,8 @@ namespace Dranovel.DavServer.Methods
             var home = GetPathElements(server.Home);
 
             // URL エンコードされた半角スペースは "+" で表現されるかもしれないので、UrlDecode() を使用しない。
-            var name = System.Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
-            var absolute = Combine(home, GetPathElements(name));
+            var decoded = System.Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
+            var absolute = Combine(home, GetPathElements(decoded));
 
             var node = server.Bridge.GetNode(absolute);
             if (node == null)
