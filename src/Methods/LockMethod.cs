@@ -39,12 +39,12 @@ namespace Dranovel.DavServer.Methods
 				{
 					doc = XDocument.Load(reader);
 				}
-				var sub = doc.Element(XmlConstants.LockInfo);
-				if (sub == null)
+				var lockInfo = doc.Element(XmlConstants.LockInfo);
+				if (lockInfo == null)
 				{
 					return;
 				}
-				var scope = sub.Element(XmlConstants.LockScope);
+				var scope = lockInfo.Element(XmlConstants.LockScope);
 				if (scope != null)
 				{
 					if (scope.Element(XmlConstants.Exclusive) != null)
@@ -52,7 +52,7 @@ namespace Dranovel.DavServer.Methods
 						this.Exclusive = true;
 					}
 				}
-				var owner = sub.Element(XmlConstants.Owner);
+				var owner = lockInfo.Element(XmlConstants.Owner);
 				if (owner != null)
 				{
 					var href = owner.Element(XmlConstants.HRef);
@@ -82,17 +82,17 @@ namespace Dranovel.DavServer.Methods
 
 		public override void Handle(System.Net.HttpListenerContext context, Server server)
 		{
-			var param = default(Parameters);
+			var parameters = default(Parameters);
 			try
 			{
-				param = new Parameters(context, server);
+				parameters = new Parameters(context, server);
 			}
 			catch
 			{
 				Server.SetForbiddenStatus(context);
 				return;
 			}
-			if (param.Node == null)
+			if (parameters.Node == null)
 			{
 				Server.SetNotFoundStatus(context);
 				return;
@@ -100,7 +100,7 @@ namespace Dranovel.DavServer.Methods
 
 			var active = new XElement(XmlConstants.ActiveLock);
 			active.Add(XmlConstants.LockType);
-			if (param.Exclusive)
+			if (parameters.Exclusive)
 			{
 				active.Add(new XElement(XmlConstants.LockScope, new XElement(XmlConstants.Exclusive)));
 			}
@@ -109,13 +109,13 @@ namespace Dranovel.DavServer.Methods
 				active.Add(new XElement(XmlConstants.LockScope, new XElement(XmlConstants.Shared)));
 			}
 			active.Add(XmlConstants.Depth);
-			if (!string.IsNullOrEmpty(param.Owner))
+			if (!string.IsNullOrEmpty(parameters.Owner))
 			{
-				active.Add(new XElement(XmlConstants.Owner, new XElement(XmlConstants.HRef, param.Owner)));
+				active.Add(new XElement(XmlConstants.Owner, new XElement(XmlConstants.HRef, parameters.Owner)));
 			}
 			active.Add(XmlConstants.Timeout);
 			active.Add(new XElement(XmlConstants.LockToken, new XElement(XmlConstants.HRef, token)));
-			active.Add(new XElement(XmlConstants.LockRoot, new XElement(XmlConstants.HRef, param.Url)));
+			active.Add(new XElement(XmlConstants.LockRoot, new XElement(XmlConstants.HRef, parameters.Url)));
 
 			var doc = XmlConstants.CreateXml(context);
 			// The multistatus root is renamed to prop, since a LOCK reply is a prop containing
