@@ -71,7 +71,7 @@ namespace Dranovel.DavServer.Methods
                 // An empty body is treated like allprop, as WebDAV requires.
                 if (string.IsNullOrEmpty(xml))
                 {
-                    this.Date = true;
+                    this.Created = true;
                     this.Name = true;
                     this.ResourceType = true;
                     this.Lock = true;
@@ -100,7 +100,7 @@ namespace Dranovel.DavServer.Methods
 
                 if (element.Element(XmlConstants.AllProp) != null)
                 {
-                    this.Date = true;
+                    this.Created = true;
                     this.Name = true;
                     this.ResourceType = true;
                     this.Lock = true;
@@ -131,7 +131,7 @@ namespace Dranovel.DavServer.Methods
                 XName name = XmlConstants.Created;
                 if (names.ContainsKey(name))
                 {
-                    this.Date = true;
+                    this.Created = true;
                     names.Remove(name);
                 }
 
@@ -213,7 +213,7 @@ namespace Dranovel.DavServer.Methods
 
             public bool Names { get; }
 
-            public bool Date { get; }
+            public bool Created { get; }
 
             public bool Name { get; }
 
@@ -335,21 +335,21 @@ namespace Dranovel.DavServer.Methods
         }
 
         /// <summary>
-        /// Adds the directory entry, then recurses into its children. index is the depth of this
+        /// Adds the directory entry, then recurses into its children. level is the depth of this
         /// directory below the target, which is 0.
         /// </summary>
-        private void SetProperties(XElement multistatus, Parameters parameters, string path, IDirectory directory, int index)
+        private void SetProperties(XElement multistatus, Parameters parameters, string path, IDirectory directory, int level)
         {
             this.AddDirectoryProperties(multistatus, parameters, path, directory);
             // With Depth 0 only the target is listed. With Depth 1 its direct children are added
             // as well, because files are emitted without a depth check but subdirectories recurse
             // only one level.
-            if (parameters.Depth < 2 && index >= parameters.Depth)
+            if (parameters.Depth < 2 && level >= parameters.Depth)
             {
                 return;
             }
 
-            var next = index + 1;
+            var next = level + 1;
             foreach (var i in parameters.Bridge.GetNodes(directory.Path))
             {
                 var file = i as IFile;
@@ -391,7 +391,7 @@ namespace Dranovel.DavServer.Methods
             }
             else
             {
-                if (parameters.Date == true)
+                if (parameters.Created == true)
                 {
                     pro.Add(new XElement(XmlConstants.Created, GetCreationString(file)));
                 }
@@ -434,11 +434,11 @@ namespace Dranovel.DavServer.Methods
                 }
             }
 
-            var list = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
-            var sucess = new XElement(
+            var status = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
+            var response = new XElement(
                 XmlConstants.Response,
                 new XElement(XmlConstants.HRef, Escape(path)),
-                new XElement(XmlConstants.PropStat, pro, list));
+                new XElement(XmlConstants.PropStat, pro, status));
 
             if (parameters.Ignoreds.Count > 0)
             {
@@ -448,11 +448,11 @@ namespace Dranovel.DavServer.Methods
                     pro.Add(new XElement(parameters.Ignoreds[i]));
                 }
 
-                list = new XElement(XmlConstants.Status, "HTTP/1.1 404 Not Found");
-                sucess.Add(new XElement(XmlConstants.PropStat, pro, list));
+                status = new XElement(XmlConstants.Status, "HTTP/1.1 404 Not Found");
+                response.Add(new XElement(XmlConstants.PropStat, pro, status));
             }
 
-            multistatus.Add(sucess);
+            multistatus.Add(response);
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace Dranovel.DavServer.Methods
             }
             else
             {
-                if (parameters.Date == true)
+                if (parameters.Created == true)
                 {
                     pro.Add(new XElement(XmlConstants.Created, GetCreationString(directory)));
                 }
@@ -498,11 +498,11 @@ namespace Dranovel.DavServer.Methods
                 }
             }
 
-            var list = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
-            var sucess = new XElement(
+            var status = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
+            var response = new XElement(
                 XmlConstants.Response,
                 new XElement(XmlConstants.HRef, Escape(url + "/")),
-                new XElement(XmlConstants.PropStat, pro, list));
+                new XElement(XmlConstants.PropStat, pro, status));
 
             if (names.Count > 0)
             {
@@ -512,11 +512,11 @@ namespace Dranovel.DavServer.Methods
                     pro.Add(new XElement(names[i]));
                 }
 
-                list = new XElement(XmlConstants.Status, "HTTP/1.1 404 Not Found");
-                sucess.Add(new XElement(XmlConstants.PropStat, pro, list));
+                status = new XElement(XmlConstants.Status, "HTTP/1.1 404 Not Found");
+                response.Add(new XElement(XmlConstants.PropStat, pro, status));
             }
 
-            multistatus.Add(sucess);
+            multistatus.Add(response);
         }
     }
 }
