@@ -76,17 +76,17 @@ namespace Dranovel.DavServer.Methods
 
                 // Dictionaries keep each name once while preserving the order for the status
                 // report.
-                var i = element.Element(XmlConstants.Set);
+                var section = element.Element(XmlConstants.Set);
                 var updates = new Dictionary<XElement, object>();
                 var errors = new Dictionary<XName, object>();
-                if (i != null)
+                if (section != null)
                 {
-                    i = i.Element(XmlConstants.Prop);
-                    if (i != null)
+                    section = section.Element(XmlConstants.Prop);
+                    if (section != null)
                     {
-                        foreach (var j in i.Elements())
+                        foreach (var property in section.Elements())
                         {
-                            var name = j.Name;
+                            var name = property.Name;
                             if (names.ContainsKey(name))
                             {
                                 // Writable properties are queued as elements, in request order,
@@ -98,7 +98,7 @@ namespace Dranovel.DavServer.Methods
                                         continue;
                                     }
 
-                                    updates.Add(j, null);
+                                    updates.Add(property, null);
                                     continue;
                                 }
                             }
@@ -114,15 +114,15 @@ namespace Dranovel.DavServer.Methods
                 this.Updateds = new List<XElement>(updates.Keys);
                 updates.Clear();
 
-                i = element.Element(XmlConstants.Remove);
-                if (i != null)
+                section = element.Element(XmlConstants.Remove);
+                if (section != null)
                 {
-                    i = i.Element(XmlConstants.Prop);
-                    if (i != null)
+                    section = section.Element(XmlConstants.Prop);
+                    if (section != null)
                     {
-                        foreach (var j in i.Elements())
+                        foreach (var property in section.Elements())
                         {
-                            var name = j.Name;
+                            var name = property.Name;
                             // Removing any supported property is refused, since none of them can
                             // be deleted.
                             if (names.ContainsKey(name) == true && errors.ContainsKey(name) == false)
@@ -250,133 +250,132 @@ namespace Dranovel.DavServer.Methods
             Server.SetMultiStatusStatus(context);
 
             var doc = XmlConstants.CreateXml(context);
-            var res = new XElement(XmlConstants.Response);
-            doc.Root.Add(res);
+            var response = new XElement(XmlConstants.Response);
+            doc.Root.Add(response);
 
             // If any property is refused, nothing is applied. The valid updates are reported as
             // 424 and the refused names as 403 protected.
             if (parameters.Errors.Count > 0)
             {
-                XElement sta = null;
+                XElement status = null;
 
-                var pro = new XElement(XmlConstants.Prop);
+                var prop = new XElement(XmlConstants.Prop);
                 foreach (var i in parameters.Updateds)
                 {
-                    pro.Add(new XElement(i.Name));
+                    prop.Add(new XElement(i.Name));
                 }
 
                 foreach (var i in parameters.Removeds)
                 {
-                    pro.Add(new XElement(i.Name));
+                    prop.Add(new XElement(i.Name));
                 }
 
-                if (pro.HasElements == true)
+                if (prop.HasElements == true)
                 {
-                    sta = new XElement(XmlConstants.Status, "HTTP/1.1 424 Failed Dependency");
-                    res.Add(new XElement(XmlConstants.PropStat, pro, sta));
-                    pro = new XElement(XmlConstants.Prop);
+                    status = new XElement(XmlConstants.Status, "HTTP/1.1 424 Failed Dependency");
+                    response.Add(new XElement(XmlConstants.PropStat, prop, status));
+                    prop = new XElement(XmlConstants.Prop);
                 }
 
                 foreach (var i in parameters.Errors)
                 {
-                    pro.Add(new XElement(i));
+                    prop.Add(new XElement(i));
                 }
 
-                sta = new XElement(XmlConstants.Status, "HTTP/1.1 403 Forbidden");
-                res.Add(new XElement(XmlConstants.PropStat, pro, sta));
-                res.Add(new XElement(XmlConstants.Error, XmlConstants.Protected));
+                status = new XElement(XmlConstants.Status, "HTTP/1.1 403 Forbidden");
+                response.Add(new XElement(XmlConstants.PropStat, prop, status));
+                response.Add(new XElement(XmlConstants.Error, XmlConstants.Protected));
             }
             else
             {
                 // Captures the name and attributes before any change, so that a failure partway
                 // through can restore them.
-                var back = new PropertyBackup(parameters.Target, server.Bridge);
-                var name = new List<XName>();
-                XElement sta = null;
-                XElement _sta = null;
+                var backup = new PropertyBackup(parameters.Target, server.Bridge);
+                var applieds = new List<XName>();
+                XElement status = null;
+                XElement error = null;
                 int index;
 
                 for (index = 0; index < parameters.Updateds.Count; index++)
                 {
-                    var task = parameters.Updateds[index];
-                    Func<Parameters, XElement, bool> func;
-                    if (Setters.ContainsKey(task.Name))
+                    var update = parameters.Updateds[index];
+                    if (Setters.ContainsKey(update.Name))
                     {
-                        func = Setters[task.Name];
+                        var setter = Setters[update.Name];
                         // Successful names are collected so that they can be reported as 424 after
                         // a later failure rolls them back.
-                        if (func(parameters, task))
+                        if (setter(parameters, update))
                         {
-                            name.Add(task.Name);
+                            applieds.Add(update.Name);
                             continue;
                         }
 
                         // A failed rename reports 409. A failed attribute change, or a property
                         // with no setter, reports 403.
-                        if (task.Name == XmlConstants.Name)
+                        if (update.Name == XmlConstants.Name)
                         {
-                            sta = new XElement(XmlConstants.Status, "HTTP/1.1 409 Conflict");
+                            status = new XElement(XmlConstants.Status, "HTTP/1.1 409 Conflict");
                         }
                         else
                         {
-                            sta = new XElement(XmlConstants.Status, "HTTP/1.1 403 Forbidden");
+                            status = new XElement(XmlConstants.Status, "HTTP/1.1 403 Forbidden");
                         }
                     }
                     else
                     {
-                        sta = new XElement(XmlConstants.Status, "HTTP/1.1 403 Forbidden");
-                        _sta = new XElement(XmlConstants.Error, XmlConstants.Protected);
+                        status = new XElement(XmlConstants.Status, "HTTP/1.1 403 Forbidden");
+                        error = new XElement(XmlConstants.Error, XmlConstants.Protected);
                     }
 
                     // The first failure undoes every change so far and stops, leaving index on the
                     // failing element.
-                    back.Revert();
+                    backup.Revert();
                     break;
                 }
 
-                var pro = new XElement(XmlConstants.Prop);
-                if (sta == null)
+                var prop = new XElement(XmlConstants.Prop);
+                if (status == null)
                 {
                     foreach (var i in parameters.Updateds)
                     {
-                        pro.Add(new XElement(i.Name));
+                        prop.Add(new XElement(i.Name));
                     }
 
-                    sta = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
-                    res.Add(new XElement(XmlConstants.PropStat, pro, sta));
+                    status = new XElement(XmlConstants.Status, "HTTP/1.1 200 OK");
+                    response.Add(new XElement(XmlConstants.PropStat, prop, status));
                 }
                 else
                 {
-                    pro.Add(new XElement(parameters.Updateds[index].Name));
-                    res.Add(new XElement(XmlConstants.PropStat, pro, sta));
+                    prop.Add(new XElement(parameters.Updateds[index].Name));
+                    response.Add(new XElement(XmlConstants.PropStat, prop, status));
 
-                    if (_sta != null)
+                    if (error != null)
                     {
-                        res.Add(_sta);
+                        response.Add(error);
                     }
 
-                    pro = new XElement(XmlConstants.Prop);
-                    for (int i = 0; i < name.Count; i++)
+                    prop = new XElement(XmlConstants.Prop);
+                    for (int i = 0; i < applieds.Count; i++)
                     {
-                        pro.Add(new XElement(name[i]));
+                        prop.Add(new XElement(applieds[i]));
                     }
 
                     // Updates after the failing one were never attempted. They are reported as 424
                     // together with the rolled-back ones.
                     for (int i = index + 1; i < parameters.Updateds.Count; i++)
                     {
-                        pro.Add(new XElement(parameters.Updateds[i].Name));
+                        prop.Add(new XElement(parameters.Updateds[i].Name));
                     }
 
-                    if (pro.HasElements == true)
+                    if (prop.HasElements == true)
                     {
-                        sta = new XElement(XmlConstants.Status, "HTTP/1.1 424 Failed Dependency");
-                        res.Add(new XElement(XmlConstants.PropStat, pro, sta));
+                        status = new XElement(XmlConstants.Status, "HTTP/1.1 424 Failed Dependency");
+                        response.Add(new XElement(XmlConstants.PropStat, prop, status));
                     }
                 }
             }
 
-            res.Add(new XElement(XmlConstants.HRef, parameters.TargetUrl));
+            response.Add(new XElement(XmlConstants.HRef, parameters.TargetUrl));
             doc.Save(context.Response.OutputStream);
         }
 
