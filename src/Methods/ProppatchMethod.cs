@@ -490,14 +490,14 @@ namespace Dranovel.DavServer.Methods
                 {
                     this.name = value;
 
-                    var value_ = GetPathElements(this.Path);
-                    if (value_.Count < 1)
+                    var elements = GetPathElements(this.Path);
+                    if (elements.Count < 1)
                     {
                         return;
                     }
 
-                    value_[value_.Count - 1] = value;
-                    this.Path = Combine(value_);
+                    elements[elements.Count - 1] = value;
+                    this.Path = Combine(elements);
                     if (this is IDirectory)
                     {
                         this.Path += "/";
