@@ -111,7 +111,7 @@ namespace Dranovel.DavServer
 				}
 			}
 
-			if ((port < 0) || (port > 65535))
+			if ((port < IPEndPoint.MinPort) || (port > IPEndPoint.MaxPort))
 			{
 				throw new ArgumentOutOfRangeException(nameof(port));
 			}
@@ -266,19 +266,19 @@ namespace Dranovel.DavServer
 
 		internal static void SetOkStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 200;
+			context.Response.StatusCode = (int)HttpStatusCode.OK;
 			context.Response.StatusDescription = "OK";
 		}
 
 		internal static void SetCreatedStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 201;
+			context.Response.StatusCode = (int)HttpStatusCode.Created;
 			context.Response.StatusDescription = "Created";
 		}
 
 		internal static void SetNoContentStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 204;
+			context.Response.StatusCode = (int)HttpStatusCode.NoContent;
 			context.Response.StatusDescription = "No Content";
 		}
 
@@ -290,43 +290,43 @@ namespace Dranovel.DavServer
 
 		internal static void SetForbiddenStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 403;
+			context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
 			context.Response.StatusDescription = "Forbidden";
 		}
 
 		internal static void SetNotFoundStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 404;
+			context.Response.StatusCode = (int)HttpStatusCode.NotFound;
 			context.Response.StatusDescription = "Not Found";
 		}
 
 		internal static void SetMethodNotAllowedStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 405;
+			context.Response.StatusCode = (int)HttpStatusCode.MethodNotAllowed;
 			context.Response.StatusDescription = "Method Not Allowed";
 		}
 
 		internal static void SetConflictStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 409;
+			context.Response.StatusCode = (int)HttpStatusCode.Conflict;
 			context.Response.StatusDescription = "Conflict";
 		}
 
 		internal static void SetPreconditionFailedStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 412;
+			context.Response.StatusCode = (int)HttpStatusCode.PreconditionFailed;
 			context.Response.StatusDescription = "Precondition Failed";
 		}
 
 		internal static void SetInternalServerErrorStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 500;
+			context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
 			context.Response.StatusDescription = "Internal Server Error";
 		}
 
 		internal static void SetBadGatewayStatus(HttpListenerContext context)
 		{
-			context.Response.StatusCode = 502;
+			context.Response.StatusCode = (int)HttpStatusCode.BadGateway;
 			context.Response.StatusDescription = "Bad Gateway";
 		}
 
